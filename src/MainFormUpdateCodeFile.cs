@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace DesktopIconRepairTool
+{
+    internal sealed class MainFormUpdateCodeFile
+    {
+    }
+}
