@@ -516,7 +516,7 @@ namespace DesktopIconRepairTool
         /// Null and non-COM objects are ignored, and release errors are swallowed, so cleanup in
         /// finally blocks cannot replace the original exception.
         /// </summary>
-        private static void ReleaseComObject(object obj)
+        internal static void ReleaseComObject(object obj)
         {
             if (obj == null) return;
             try
