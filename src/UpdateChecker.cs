@@ -17,10 +17,13 @@ namespace DesktopIconRepairTool
 
     internal static class UpdateChecker
     {
-        internal const string UpdateInformationUrl =
-            "https://updates.example/files/DesktopIconRepairTool_update.txt";
+        internal static string UpdateInformationUrl =>
+            new Uri(FilesBaseUri, "DesktopIconRepairTool_update.txt").AbsoluteUri;
 
-        private static readonly Uri FilesBaseUri = new Uri("https://updates.example/files/", UriKind.Absolute);
+        // The update files folder; DESKTOPICONREPAIRTOOL_UPDATE_URI replaces it when set.
+        private static readonly Uri FilesBaseUri = new Uri(
+            Environment.GetEnvironmentVariable("DESKTOPICONREPAIRTOOL_UPDATE_URI") ?? "https://updates.example/files/",
+            UriKind.Absolute);
 
         public static Version GetCurrentVersion()
         {
