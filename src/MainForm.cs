@@ -435,6 +435,7 @@ namespace DesktopIconRepairTool
             // cache is rebuilt once for all of them, not once for each item.
             if (notApplied.Count > 0)
             {
+                int secondChecked = 0;
                 try
                 {
                     AppendLog("--- 表示アイコン未反映のため、自動でアイコンキャッシュを再構築します ---");
@@ -458,14 +459,15 @@ namespace DesktopIconRepairTool
                             AppendLog("最終修復確認失敗: " + item.Name + " / " + state);
                             failed++;
                         }
+                        secondChecked++;
                     }
                 }
                 catch (Exception ex)
                 {
                     AppendLog("自動キャッシュ再構築エラー: " + ex);
-                    // If the rebuild throws, every item still waiting for the second check is
-                    // counted as failed.
-                    failed += notApplied.Count;
+                    // If the rebuild or a check throws, every item still waiting for the second
+                    // check is counted as failed; items already counted are not counted again.
+                    failed += notApplied.Count - secondChecked;
                 }
             }
 
