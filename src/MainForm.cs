@@ -123,7 +123,7 @@ namespace DesktopIconRepairTool
             // フォームの初回描画を先に完了させてから診断を開始する。
             // 診断はファイルI/O・COMアクセスで時間がかかるため、
             // デザイナとは別のSTAスレッドで実行し、UIスレッドをブロックしない。
-            await System.Threading.Tasks.Task.Yield();
+            await Task.Yield();
             await DiagnoseAllAsync();
             // 起動直後の更新確認は静かに実行し、更新がない場合は表示しない。
             await CheckForUpdatesAsync(showResultWhenCurrent: false);
@@ -345,7 +345,7 @@ namespace DesktopIconRepairTool
         /// </summary>
         private static Task<T> RunStaAsync<T>(Func<T> action)
         {
-            var tcs = new System.Threading.Tasks.TaskCompletionSource<T>();
+            var tcs = new TaskCompletionSource<T>();
             var thread = new Thread(() =>
             {
                 try
@@ -410,7 +410,7 @@ namespace DesktopIconRepairTool
             _iconCacheService.RefreshVisibleIcons(AppendLog);
 
             // Explorer に再解決させてから、実体に再度問い合わせて確認する
-            System.Threading.Thread.Sleep(1000);
+            Thread.Sleep(1000);
 
             // The verified count only includes items confirmed after the refresh. Re-saving a
             // shortcut without an error is not counted as success on its own.
@@ -443,7 +443,7 @@ namespace DesktopIconRepairTool
                     AppendLog("自動キャッシュ再構築: 削除 " + deleted + " ファイル");
                     // Sleep runs on the UI thread, so the window stays frozen for 2.5 seconds
                     // while the rebuilt cache is filled in before the check.
-                    System.Threading.Thread.Sleep(2500);
+                    Thread.Sleep(2500);
 
                     foreach (var item in notApplied)
                     {

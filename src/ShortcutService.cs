@@ -195,7 +195,7 @@ namespace DesktopIconRepairTool
             if (!TargetExists(info.TargetPath))
                 throw new InvalidOperationException("リンク先が存在しないため自動修復できません。");
 
-            var report = new System.Collections.Generic.List<string>();
+            var report = new List<string>();
             report.Add("対象: " + info.Name);
             report.Add("リンク先: 正常 / " + info.TargetPath);
 
