@@ -127,7 +127,7 @@ namespace DesktopIconRepairTool
 
         public void RefreshShell()
         {
-            NativeMethods.SHChangeNotify(NativeMethods.SHCNE_ASSOCCHANGED, 0, IntPtr.Zero, IntPtr.Zero);
+            NativeMethods.SHChangeNotify(NativeMethods.SHCNE_ASSOCCHANGED, NativeMethods.SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
         }
     }
 
@@ -466,7 +466,7 @@ namespace DesktopIconRepairTool
 
         public static void NotifyAssociationsChanged()
         {
-            SHChangeNotify(SHCNE_ASSOCCHANGED, 0, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
         }
     }
 }
