@@ -1,12 +1,12 @@
 namespace DesktopIconRepairTool
 {
     // ショートカット1件の状態種別
+    /// <summary>
+    /// The comments give the icon symptom each state leads to.
+    /// </summary>
     public enum ShortcutState
     {
         Normal,              // 問題なし
-        /// <summary>
-        /// The comments give the icon symptom each state leads to.
-        /// </summary>
         TargetMissing,       // リンク先実体なし（赤丸化）
         IconSourceMissing,   // アイコン指定ファイルなし（白紙化）
         IconAcquireError,    // アイコン取得エラー（白紙化）
